@@ -1,10 +1,8 @@
 // Stand-in for BepInEx 5's BepInEx assembly, which is not served by the package registry:
 // only what DeckGlyphs calls, plus the console log and config file that BepInEx gives a plugin.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -44,17 +42,12 @@ namespace BepInEx.Logging
     public class ManualLogSource
     {
         private readonly string _sourceName;
-
         public ManualLogSource(string sourceName) { _sourceName = sourceName; }
 
-        public void LogInfo(object data) { Log("Info", data); }
-        public void LogWarning(object data) { Log("Warning", data); }
-        public void LogError(object data) { Log("Error", data); }
-
-        private void Log(string level, object data)
-        {
-            Console.WriteLine("[" + level + " : " + _sourceName + "] " + data);
-        }
+        public void LogInfo(object data) => Log("Info", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogError(object data) => Log("Error", data);
+        private void Log(string level, object data) => Console.WriteLine("[" + level + " : " + _sourceName + "] " + data);
     }
 }
 
@@ -63,33 +56,22 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly string _path;
-
         public ConfigFile(string configPath, bool saveOnInit) { _path = configPath; }
 
-        /// <summary>
-        /// Gives the value under [section] as `key = value`, else writes the default there with its description.
-        /// </summary>
+        /// <summary>Gives the value under [section] as `key = value`, else adds the default there.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            List<string> lines = File.Exists(_path) ? File.ReadAllLines(_path).ToList() : new List<string>();
-            int at = lines.IndexOf("[" + section + "]");
-            for (int i = at + 1; at >= 0 && i < lines.Count && !lines[i].StartsWith("["); i++)
+            string header = "[" + section + "]", current = null;
+            foreach (string line in File.Exists(_path) ? File.ReadAllLines(_path) : new string[0])
             {
-                string[] pair = lines[i].Split(new[] { '=' }, 2);
-                if (pair.Length == 2 && pair[0].Trim() == key)
-                {
+                string[] pair = line.Split(new[] { '=' }, 2);
+                if (line.StartsWith("[")) current = line;
+                else if (current == header && pair.Length == 2 && pair[0].Trim() == key)
                     return new ConfigEntry<T> { Value = (T)Convert.ChangeType(pair[1].Trim(), typeof(T), CultureInfo.InvariantCulture) };
-                }
             }
 
-            if (at < 0)
-            {
-                lines.Add("[" + section + "]");
-                at = lines.Count - 1;
-            }
-            lines.InsertRange(at + 1, new[] { "## " + description, key + " = " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture), "" });
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            File.WriteAllLines(_path, lines);
+            File.AppendAllLines(_path, new[] { header, "## " + description, key + " = " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture), "" });
             return new ConfigEntry<T> { Value = defaultValue };
         }
     }

@@ -16,15 +16,13 @@ namespace UnityEngine
         internal static readonly List<Object> All = new List<Object>();
 
         public Object() { All.Add(this); }
-
         public string name { get; set; }
-
         public static void DestroyImmediate(Object obj) { All.Remove(obj); }
     }
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.All.OfType<T>().ToArray(); }
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().ToArray();
     }
 
     public class GameObject : Object
@@ -33,8 +31,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : MonoBehaviour
         {
             T component = Activator.CreateInstance<T>();
-            MethodInfo awake = typeof(T).GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (awake != null) awake.Invoke(component, null);
+            typeof(T).GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(component, null);
             return component;
         }
     }
@@ -52,10 +49,7 @@ namespace UnityEngine
             return new Coroutine();
         }
 
-        private static void Step(IEnumerator routine)
-        {
-            if (routine.MoveNext()) Running.Add(routine);
-        }
+        private static void Step(IEnumerator routine) { if (routine.MoveNext()) Running.Add(routine); }
 
         internal static void RunCoroutines()
         {
@@ -72,7 +66,6 @@ namespace UnityEngine
     public class WaitForSeconds
     {
         internal readonly float Until;
-
         public WaitForSeconds(float seconds) { Until = Time.realtimeSinceStartup + seconds; }
     }
 
@@ -89,9 +82,7 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 = 4 }
-
     public enum TextureWrapMode { Repeat, Clamp }
-
     public enum FilterMode { Point, Bilinear }
 
     public class Texture : Object
@@ -116,12 +107,8 @@ namespace UnityEngine
             Pixels = new Color32[width * height];
         }
 
-        public Color[] GetPixels()
-        {
-            return Array.ConvertAll(Pixels, p => new Color(p.r / 255f, p.g / 255f, p.b / 255f, p.a / 255f));
-        }
-
-        public void SetPixels32(Color32[] colors) { SetPixels32(0, 0, width, height, colors); }
+        public Color[] GetPixels() => Array.ConvertAll(Pixels, p => new Color(p.r / 255f, p.g / 255f, p.b / 255f, p.a / 255f));
+        public void SetPixels32(Color32[] colors) => SetPixels32(0, 0, width, height, colors);
 
         public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
         {
@@ -152,11 +139,7 @@ namespace UnityEngine
             for (int i = 0; i < tex.Pixels.Length; i++)
             {
                 Color32 p = tex.Pixels[i];
-                int at = PngOffset(tex, i);
-                data[at] = p.r;
-                data[at + 1] = p.g;
-                data[at + 2] = p.b;
-                data[at + 3] = p.a;
+                new[] { p.r, p.g, p.b, p.a }.CopyTo(data, PngOffset(tex, i));
             }
             using (MemoryStream png = new MemoryStream())
             {
@@ -166,10 +149,7 @@ namespace UnityEngine
         }
 
         /// <summary>Byte offset of pixel i in a PNG's RGBA rows, which run top to bottom.</summary>
-        private static int PngOffset(Texture2D tex, int i)
-        {
-            return ((tex.height - 1 - i / tex.width) * tex.width + i % tex.width) * 4;
-        }
+        private static int PngOffset(Texture2D tex, int i) => ((tex.height - 1 - i / tex.width) * tex.width + i % tex.width) * 4;
     }
 
     public class Material : Object
@@ -182,8 +162,7 @@ namespace UnityEngine
             set { SetTexture("_MainTex", value); }
         }
 
-        public bool HasProperty(string name) { return _textures.ContainsKey(name); }
-
+        public bool HasProperty(string name) => _textures.ContainsKey(name);
         public void SetTexture(string name, Texture value) { _textures[name] = value; }
     }
 
@@ -191,13 +170,7 @@ namespace UnityEngine
     {
         public float r, g, b, a;
 
-        public Color(float r, float g, float b, float a)
-        {
-            this.r = r;
-            this.g = g;
-            this.b = b;
-            this.a = a;
-        }
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -210,32 +183,21 @@ namespace UnityEngine
     {
         public byte r, g, b, a;
 
-        public Color32(byte r, byte g, byte b, byte a)
-        {
-            this.r = r;
-            this.g = g;
-            this.b = b;
-            this.a = a;
-        }
-
-        public static implicit operator Color32(Color c)
-        {
-            return new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        }
-
-        private static byte ToByte(float f) { return (byte)Math.Round(Mathf.Clamp01(f) * 255f); }
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
+        private static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
     }
 
     public static class Mathf
     {
         public const float Deg2Rad = (float)(Math.PI / 180.0);
 
-        public static float Sin(float f) { return (float)Math.Sin(f); }
-        public static float Cos(float f) { return (float)Math.Cos(f); }
-        public static int Min(int a, int b) { return Math.Min(a, b); }
-        public static int Clamp(int value, int min, int max) { return Math.Max(min, Math.Min(max, value)); }
-        public static float Clamp01(float value) { return Math.Max(0f, Math.Min(1f, value)); }
-        public static int FloorToInt(float f) { return (int)Math.Floor(f); }
+        public static float Sin(float f) => (float)Math.Sin(f);
+        public static float Cos(float f) => (float)Math.Cos(f);
+        public static int Min(int a, int b) => Math.Min(a, b);
+        public static int Clamp(int value, int min, int max) => Math.Max(min, Math.Min(max, value));
+        public static float Clamp01(float value) => Math.Max(0f, Math.Min(1f, value));
+        public static int FloorToInt(float f) => (int)Math.Floor(f);
     }
 }
 
@@ -243,14 +205,7 @@ namespace UnityEngine.TextCore
 {
     public struct GlyphRect
     {
-        public GlyphRect(int x, int y, int width, int height)
-        {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
-        }
-
+        public GlyphRect(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public int x { get; set; }
         public int y { get; set; }
         public int width { get; set; }

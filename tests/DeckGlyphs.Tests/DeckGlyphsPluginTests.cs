@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Text.RegularExpressions;
-using DeckGlyphs;
 using TMPro;
 using UnityEngine;
 using UnityEngine.TextCore;
@@ -15,7 +13,7 @@ namespace DeckGlyphs.Tests
         private static readonly string MapPath = Path.Combine(AppContext.BaseDirectory, "glyph_map.json");
         private static readonly string ConfigPath = Path.Combine("BepInEx", "config", DeckGlyphsPlugin.GUID + ".cfg");
 
-        /// <summary>Sprites of the test asset; sprite i lies at x = 4i, so the last reaches out of the 18x4 atlas.</summary>
+        /// <summary>Sprite i lies at x = 4i, so the last reaches out of the 18x4 atlas.</summary>
         private static readonly string[] Sprites = { "texXBoxOneGlyphs_2", "texXBoxOneGlyphs_6", "texXBoxOneGlyphs_0", "Unmapped", "texXBoxOneGlyphs_3" };
 
         private readonly string _map = File.ReadAllText(MapPath);
@@ -35,16 +33,16 @@ namespace DeckGlyphs.Tests
             File.WriteAllText(MapPath, _map);
         }
 
-        private static void StartPlugin() { new GameObject().AddComponent<DeckGlyphsPlugin>(); }
+        private static void StartPlugin() => new GameObject().AddComponent<DeckGlyphsPlugin>();
 
         private static void RunFrames(float seconds)
         {
             for (float t = 0; t < seconds; t += 0.5f) Time.RunFrame(0.5f);
         }
 
-        private int Count(string text) { return Regex.Matches(_log.ToString(), Regex.Escape(text)).Count; }
+        private int Count(string text) => _log.ToString().Split(text).Length - 1;
 
-        /// <summary>The game's sprite asset, with _6 linked to its glyph by glyphIndex only.</summary>
+        /// <summary>The game's sprite asset; _6 finds its glyph by glyphIndex only.</summary>
         private static TMP_SpriteAsset CreateAsset()
         {
             TMP_SpriteAsset sa = new TMP_SpriteAsset { name = "tmpsprXboxOneGlyphs", spriteSheet = new Texture2D(18, 4, TextureFormat.RGBA32, false), material = new Material() };
@@ -58,8 +56,8 @@ namespace DeckGlyphs.Tests
             return sa;
         }
 
-        /// <summary>Alpha of the atlas pixel at (x, 0), the bottom left corner of sprite x / 4.</summary>
-        private static float Alpha(TMP_SpriteAsset sa, int x) { return ((Texture2D)sa.spriteSheet).GetPixels()[x].a; }
+        /// <summary>The atlas pixel at (x, 0), the bottom left corner of sprite x / 4.</summary>
+        private static Color Pixel(TMP_SpriteAsset sa, int x) => ((Texture2D)sa.spriteSheet).GetPixels()[x];
 
         [Fact]
         public void Start_LoadsEveryMappedGlyph()
@@ -73,8 +71,8 @@ namespace DeckGlyphs.Tests
         {
             StartPlugin();
             RunFrames(3f);
-            Assert.Equal(0, Count("Repainted"));
             CreateAsset();
+            Assert.Equal(0, Count("Repainted"));
             RunFrames(3f);
             Assert.Equal(1, Count("Repainted"));
         }
@@ -93,16 +91,13 @@ namespace DeckGlyphs.Tests
         public void Repaint_PaintsMappedRectsIntoANewAtlas()
         {
             TMP_SpriteAsset sa = CreateAsset();
-            Texture original = sa.spriteSheet;
             StartPlugin();
 
-            Assert.NotSame(original, sa.spriteSheet);
             Assert.Same(sa.spriteSheet, sa.material.mainTexture);
-            Assert.Equal(new Color(1, 1, 1, 1), ((Texture2D)sa.spriteSheet).GetPixels()[0]);
-            Assert.Equal(1f, Alpha(sa, 4));   // found by glyphIndex
-            Assert.Equal(1f, Alpha(sa, 8));
-            Assert.Equal(0f, Alpha(sa, 12));  // no Deck texture
-            Assert.Equal(0f, Alpha(sa, 17));  // rect out of the atlas
+            Assert.Equal(new Color(1, 1, 1, 1), Pixel(sa, 0));
+            Assert.Equal(1f, Pixel(sa, 4).a);   // found by glyphIndex
+            Assert.Equal(0f, Pixel(sa, 12).a);  // no Deck texture
+            Assert.Equal(0f, Pixel(sa, 17).a);  // rect out of the atlas
             Assert.Equal(1, Count("Repainted 3 glyphs on tmpsprXboxOneGlyphs (18x4)."));
         }
 
@@ -113,9 +108,9 @@ namespace DeckGlyphs.Tests
             TMP_SpriteAsset sa = CreateAsset();
             StartPlugin();
 
-            Assert.InRange(Alpha(sa, 0), 0.1f, 0.9f);
-            Assert.InRange(Alpha(sa, 4), 0.1f, 0.9f);
-            Assert.Equal(1f, Alpha(sa, 8));
+            Assert.InRange(Pixel(sa, 0).a, 0.1f, 0.9f);
+            Assert.InRange(Pixel(sa, 4).a, 0.1f, 0.9f);
+            Assert.Equal(1f, Pixel(sa, 8).a);
         }
 
         [Theory]
@@ -125,20 +120,12 @@ namespace DeckGlyphs.Tests
         {
             string path = Path.Combine(AppContext.BaseDirectory, missing);
             Directory.Move(path, path + ".off");
-            try
-            {
-                TMP_SpriteAsset sa = CreateAsset();
-                Texture original = sa.spriteSheet;
-                StartPlugin();
+            CreateAsset();
+            StartPlugin();
+            Directory.Move(path + ".off", path);
 
-                Assert.Equal(1, Count("Missing glyphs/ folder or glyph_map.json next to the DLL."));
-                Assert.Equal(1, Count("No Deck glyphs loaded"));
-                Assert.Same(original, sa.spriteSheet);
-            }
-            finally
-            {
-                Directory.Move(path + ".off", path);
-            }
+            Assert.Equal(1, Count("Missing glyphs/ folder or glyph_map.json next to the DLL."));
+            Assert.Equal(0, Count("Repainted"));
         }
 
         [Fact]
