@@ -82,8 +82,8 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum FilterMode { Bilinear = 1 }
 
     public class Texture : Object
     {
