@@ -165,9 +165,9 @@ namespace DeckGlyphs
                 if (r.x < 0 || r.y < 0 || r.x + r.width > aw || r.y + r.height > ah) continue;
 
                 Color[] src = deck.GetPixels();
-                float aw3;
-                if (_uprightBumpers && BumperRotation.TryGetValue(c.name, out aw3))
-                    src = Rotate(src, deck.width, deck.height, aw3);
+                float degrees;
+                if (_uprightBumpers && BumperRotation.TryGetValue(c.name, out degrees))
+                    src = Rotate(src, deck.width, deck.height, degrees);
 
                 atlas.SetPixels32(r.x, r.y, r.width, r.height,
                     Resample(src, deck.width, deck.height, r.width, r.height));
