@@ -66,8 +66,7 @@ namespace DeckGlyphs
             }
 
             // Flache Json Map: Glyphenname -> Deck-png-Dateiname. Überspringt Schlüssel, die mit "_" beginnen
-            string json = File.ReadAllText(mapPath);
-            foreach (var kv in ReadFlatJson(json))
+            foreach (var kv in ReadFlatJson(File.ReadAllText(mapPath)))
             {
                 if (kv.Key.StartsWith("_")) continue;
                 string png = Path.Combine(glyphDir, kv.Value);
