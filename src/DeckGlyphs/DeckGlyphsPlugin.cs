@@ -154,7 +154,7 @@ namespace DeckGlyphs
                 Texture2D deck;
                 if (!_deckByGlyphName.TryGetValue(c.name, out deck) || deck == null) continue;
 
-                // Find the target rect: Character's glyph attached, or fall back à la glyphIndex value
+                // Find the target rect: Character's glyph attached, or fall back to its glyphIndex
                 UnityEngine.TextCore.GlyphRect r = c.glyph != null
                     ? c.glyph.glyphRect
                     : FindRect(sa, c.glyphIndex);
